@@ -1061,4 +1061,169 @@ namespace InTheHand.AdoceNet
 		#endregion
 
 	}
+
+	/// <summary>
+	/// Helpers that every class of the library calls: HRESULT checks, releasing native objects and
+	/// strings, and OLE Automation dates.
+	/// </summary>
+	public sealed class AdoceNet
+	{
+		/// <summary>
+		/// DB_E_DELETEDROW: the current row has been deleted.
+		/// </summary>
+		private const int DB_E_DELETEDROW = unchecked((int)0x80040E23);
+
+		[DllImport("adocewrapper.dll", EntryPoint = "ReleaseCOMPtr")]
+		private static extern int do_ReleaseCOMPtr(IntPtr pUnk);
+
+		[DllImport("oleaut32.dll", EntryPoint = "SysFreeString")]
+		private static extern void do_SysFreeString(IntPtr bstr);
+
+		private AdoceNet()
+		{
+		}
+
+		/// <summary>
+		/// Throws an ExternalException carrying the HRESULT when it reports a failure (below 0).
+		/// DB_E_DELETEDROW gets the message "DeletedRow"; every other failure is named in hex.
+		/// </summary>
+		public static void CheckHRESULT(int hr)
+		{
+			if (hr < 0)
+			{
+				if (hr == DB_E_DELETEDROW)
+				{
+					throw new ExternalException("DeletedRow", hr);
+				}
+				throw new ExternalException("HRESULT 0x" + hr.ToString("X8"), hr);
+			}
+		}
+
+		/// <summary>
+		/// Gives back one reference of a native object. A zero pointer is passed on as it is, and
+		/// the native side does nothing with it.
+		/// </summary>
+		public static void ReleaseCOMPtr(IntPtr pUnk)
+		{
+			CheckHRESULT(do_ReleaseCOMPtr(pUnk));
+		}
+
+		/// <summary>
+		/// Frees a BSTR handed back by the native side.
+		/// </summary>
+		public static void SysFreeString(IntPtr bstr)
+		{
+			do_SysFreeString(bstr);
+		}
+
+		/// <summary>
+		/// Turns an OLE Automation date (days since 30 December 1899) into a DateTime.
+		/// </summary>
+		public static DateTime DoubleToDateTime(double automationTime)
+		{
+			return DateTime.FromOADate(automationTime);
+		}
+
+		/// <summary>
+		/// Turns a DateTime into an OLE Automation date (days since 30 December 1899).
+		/// </summary>
+		public static double DateTimeToDouble(DateTime dateTime)
+		{
+			return dateTime.ToOADate();
+		}
+	}
+
+	/// <summary>
+	/// ADO's DataTypeEnum values of the column types that Field.Type maps.
+	/// </summary>
+	internal enum AdoceNetAdoTypes
+	{
+		adSmallInt = 2,
+		adInteger = 3,
+		adDouble = 5,
+		adDate = 7,
+		adBoolean = 11,
+		adUnsignedSmallInt = 18,
+		adUnsignedInt = 19,
+		adVarWChar = 202,
+		adLongVarWChar = 203
+	}
+
+	/// <summary>
+	/// The VARENUM values of the VARIANT types that Field.Value reads and writes.
+	/// </summary>
+	internal enum AdoceNetOleTypes
+	{
+		VT_EMPTY = 0,
+		VT_NULL = 1,
+		VT_I2 = 2,
+		VT_I4 = 3,
+		VT_R8 = 5,
+		VT_DATE = 7,
+		VT_BSTR = 8,
+		VT_BOOL = 11,
+		VT_UI1 = 17,
+		VT_UI2 = 18,
+		VT_UI4 = 19,
+		VT_ARRAY = 0x2000
+	}
+
+	/// <summary>
+	/// ADO's ObjectStateEnum: whether a native object is open.
+	/// </summary>
+	internal enum ObjectStateEnum
+	{
+		adStateClosed = 0,
+		adStateOpen = 1
+	}
+
+	/// <summary>
+	/// Holds the type table that Field.Value's setter builds on its first write.
+	/// </summary>
+	internal sealed class SharedTable
+	{
+		internal static Hashtable Entries;
+	}
+
+	/// <summary>
+	/// The 24-byte descriptor of a one-dimension SAFEARRAY on a 32-bit device. Its data pointer is
+	/// held as an Int32, as Field.Value holds its pointers.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	internal struct SafeArray
+	{
+		private ushort m_cDims;
+		private ushort m_fFeatures;
+		private uint m_cbElements;
+		private uint m_cLocks;
+		private int m_pvData;
+		private uint m_cElements;
+		private int m_lLbound;
+
+		/// <summary>
+		/// Get copies the elements at the data pointer as bytes. Set copies the bytes into memory
+		/// from LocalAlloc and describes them as a one-dimension byte array.
+		/// </summary>
+		internal byte[] Data
+		{
+			get
+			{
+				byte[] data = new byte[m_cElements];
+				Marshal.Copy((IntPtr)m_pvData, data, 0, data.Length);
+				return data;
+			}
+			set
+			{
+				IntPtr pvData = Field.LocalAlloc(0, (uint)value.Length);
+				Marshal.Copy(value, 0, pvData, value.Length);
+				m_cDims = 1;
+				m_fFeatures = 0;
+				m_cbElements = 1;
+				m_cLocks = 0;
+				m_pvData = (int)pvData;
+				m_cElements = (uint)value.Length;
+				m_lLbound = 0;
+			}
+		}
+	}
 }

@@ -56,6 +56,14 @@ namespace InTheHand.AdoceNet
 		bool m_disposed = false;
 
 		/// <summary>
+		/// Creates a closed native connection, ready for Open.
+		/// </summary>
+		public Connection()
+		{
+			AdoceNet.CheckHRESULT(UnmanagedConstructor(ref m_pConnection));
+		}
+
+		/// <summary>
 		/// The connection takes over this COM pointer and releases it in Dispose.
 		/// </summary>
 		internal Connection(IntPtr pConnection)

@@ -202,6 +202,14 @@ namespace InTheHand.AdoceNet
 		private bool m_disposed = false;
 
 		/// <summary>
+		/// Creates a closed native recordset, ready for Open.
+		/// </summary>
+		public Recordset()
+		{
+			AdoceNet.CheckHRESULT(UnmanagedConstructor(ref m_pRecordset));
+		}
+
+		/// <summary>
 		/// Takes ownership of the pointer; Dispose releases it exactly once.
 		/// </summary>
 		internal Recordset(IntPtr pRecordset)
@@ -1162,5 +1170,48 @@ namespace InTheHand.AdoceNet
 			}
 		}
 		#endregion
+	}
+
+	/// <summary>
+	/// ADO's LockTypeEnum values that a recordset can be opened with.
+	/// </summary>
+	public enum LockType
+	{
+		ReadOnly = 1,
+		Optimistic = 3
+	}
+
+	/// <summary>
+	/// ADO's BookmarkEnum: where Move starts counting from.
+	/// </summary>
+	public enum Bookmarks
+	{
+		Current = 0,
+		First = 1,
+		Last = 2
+	}
+
+	/// <summary>
+	/// ADO's CursorOptionEnum values that Supports is asked about.
+	/// </summary>
+	public enum CursorOptions
+	{
+		MovePrevious = 0x200,
+		Bookmark = 0x2000,
+		ApproxPosition = 0x4000,
+		AddNew = 0x1000400,
+		Delete = 0x1000800,
+		Update = 0x1008000
+	}
+
+	/// <summary>
+	/// ADO's EditModeEnum: the change pending on the current row.
+	/// </summary>
+	public enum EditMode
+	{
+		None = 0,
+		InProgress = 1,
+		Add = 2,
+		Delete = 4
 	}
 }
