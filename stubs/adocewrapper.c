@@ -563,10 +563,29 @@ static void column_read(column *c, sqlite3_stmt *st, int i)
 	}
 }
 
-/* Reads the columns and every row of st; with a rowid first (skip 1) that is each row's key. */
+/* Reads the row that st stands on; with a rowid first (skip 1) that is its key. */
+static row *row_read(recordset *r, sqlite3_stmt *st, int skip)
+{
+	row *w = malloc(sizeof(row) + r->ncols * sizeof(sqlite3_value *));
+	int i;
+	w->key = skip ? sqlite3_column_int64(st, 0) : r->nrows + 1;
+	for (i = 0; i < r->ncols; i++)
+	{
+		w->v[i] = sqlite3_value_dup(sqlite3_column_value(st, i + skip));
+	}
+	return w;
+}
+
+static void recordset_append(recordset *r, row *w)
+{
+	r->rows = realloc(r->rows, (r->nrows + 1) * sizeof(row *));
+	r->rows[r->nrows++] = w;
+}
+
+/* Reads the columns and every row of st. */
 static int recordset_fill(recordset *r, sqlite3_stmt *st, int skip)
 {
-	int i, rc, cap = 0;
+	int i, rc;
 	r->ncols = sqlite3_column_count(st) - skip;
 	r->cols = calloc(r->ncols, sizeof(column));
 	for (i = 0; i < r->ncols; i++)
@@ -575,18 +594,7 @@ static int recordset_fill(recordset *r, sqlite3_stmt *st, int skip)
 	}
 	while ((rc = sqlite3_step(st)) == SQLITE_ROW)
 	{
-		row *w = malloc(sizeof(row) + r->ncols * sizeof(sqlite3_value *));
-		w->key = skip ? sqlite3_column_int64(st, 0) : r->nrows + 1;
-		for (i = 0; i < r->ncols; i++)
-		{
-			w->v[i] = sqlite3_value_dup(sqlite3_column_value(st, i + skip));
-		}
-		if (r->nrows == cap)
-		{
-			cap = cap * 2 + 16;
-			r->rows = realloc(r->rows, cap * sizeof(row *));
-		}
-		r->rows[r->nrows++] = w;
+		recordset_append(r, row_read(r, st, skip));
 	}
 	r->pos = r->nrows > 0;
 	return rc == SQLITE_DONE ? SQLITE_OK : rc;
@@ -1265,8 +1273,365 @@ int CeUnmountDBVol(sqlite3 **guid)
 	return closed;
 }
 
-/* Part 2 adds changes; until then nothing is ever pending. */
+/* Changes need lock type 3 and a base table whose rowids were read. */
+static int recordset_changeable(recordset *r)
+{
+	return r->state && r->lock == 3 && r->table != NULL;
+}
+
+/* Runs sql on the recordset's file with the pending values bound in order, then key unless 0. */
+static int recordset_run(recordset *r, const char *sql, sqlite3_int64 key)
+{
+	sqlite3_stmt *st = NULL;
+	int i, n = 0;
+	int rc = sqlite3_prepare_v2(r->db, sql, -1, &st, NULL);
+	for (i = 0; rc == SQLITE_OK && i < r->ncols; i++)
+	{
+		if (r->pending != NULL && r->pending[i] != NULL && r->cols[i].origin != NULL)
+		{
+			sqlite3_bind_value(st, ++n, r->pending[i]);
+		}
+	}
+	if (rc == SQLITE_OK && key != 0)
+	{
+		sqlite3_bind_int64(st, n + 1, key);
+	}
+	if (rc == SQLITE_OK)
+	{
+		rc = sqlite3_step(st);
+	}
+	sqlite3_finalize(st);
+	return rc == SQLITE_DONE ? S_OK : DB_E_ERRORSINCOMMAND;
+}
+
+/*
+ * Saves a pending change (EditMode 1 or 2) into the base table and reads the row back by its rowid,
+ * so that the cursor shows what the table holds. A new row goes last and becomes the current row.
+ */
 static int recordset_save(recordset *r)
 {
+	sqlite3_str *change;
+	sqlite3_str *reread;
+	sqlite3_stmt *st = NULL;
+	char *sql;
+	int i, n = 0, hr = S_OK;
+	if (r->edit != 1 && r->edit != 2)
+	{
+		return S_OK;
+	}
+	change = sqlite3_str_new(r->db);
+	reread = sqlite3_str_new(r->db);
+	sqlite3_str_appendf(change, r->edit == 2 ? "INSERT INTO \"%w\" (" : "UPDATE \"%w\" SET ", r->table);
+	sqlite3_str_appendall(reread, "SELECT rowid");
+	for (i = 0; i < r->ncols; i++)
+	{
+		if (r->pending[i] != NULL && r->cols[i].origin != NULL)
+		{
+			sqlite3_str_appendf(change, r->edit == 2 ? "%s\"%w\"" : "%s\"%w\" = ?", n++ ? ", " : "", r->cols[i].origin);
+		}
+		if (r->cols[i].origin != NULL)
+		{
+			sqlite3_str_appendf(reread, ", \"%w\"", r->cols[i].origin);
+		}
+		else
+		{
+			sqlite3_str_appendall(reread, ", NULL");
+		}
+	}
+	sqlite3_str_appendf(reread, " FROM \"%w\" WHERE rowid = ?", r->table);
+	for (i = 0; r->edit == 2 && i < n; i++)
+	{
+		sqlite3_str_appendall(change, i ? ", ?" : ") VALUES (?");
+	}
+	sqlite3_str_appendall(change, r->edit == 1 ? " WHERE rowid = ?" : n ? ")" : "");
+	sql = sqlite3_str_finish(change);
+	if (r->edit == 2 && n == 0)
+	{
+		sqlite3_free(sql);
+		sql = sqlite3_mprintf("INSERT INTO \"%w\" DEFAULT VALUES", r->table);
+	}
+	if (n > 0 || r->edit == 2)
+	{
+		hr = recordset_run(r, sql, r->edit == 1 ? recordset_row(r)->key : 0);
+	}
+	sqlite3_free(sql);
+	sql = sqlite3_str_finish(reread);
+	if (hr == S_OK && sqlite3_prepare_v2(r->db, sql, -1, &st, NULL) == SQLITE_OK)
+	{
+		sqlite3_bind_int64(st, 1, r->edit == 2 ? sqlite3_last_insert_rowid(r->db) : recordset_row(r)->key);
+		if (sqlite3_step(st) == SQLITE_ROW && r->edit == 2)
+		{
+			recordset_append(r, row_read(r, st, 1));
+			r->pos = r->nrows;
+		}
+		else if (sqlite3_data_count(st) > 0)
+		{
+			row_free(r, r->rows[r->pos - 1]);
+			r->rows[r->pos - 1] = row_read(r, st, 1);
+		}
+	}
+	sqlite3_finalize(st);
+	sqlite3_free(sql);
+	if (hr == S_OK)
+	{
+		pending_free(r);
+		r->edit = 0;
+	}
+	return hr;
+}
+
+int _Recordset_Update(recordset *r)
+{
+	return recordset_changeable(r) ? recordset_save(r) : AD_E_FEATURENOTAVAILABLE;
+}
+
+int _Recordset_CancelUpdate(recordset *r)
+{
+	if (r->edit == 1 || r->edit == 2)
+	{
+		pending_free(r);
+		r->edit = 0;
+	}
+	return S_OK;
+}
+
+/* Starts a new row (EditMode 2), saving a pending change first. */
+int _Recordset_AddNewMode(recordset *r)
+{
+	int hr = recordset_changeable(r) ? recordset_save(r) : AD_E_FEATURENOTAVAILABLE;
+	if (hr < 0)
+	{
+		return hr;
+	}
+	r->pending = calloc(r->ncols, sizeof(sqlite3_value *));
+	r->deleted = 0;
+	r->edit = 2;
+	return S_OK;
+}
+
+/* Deletes the current row from the table; the cursor stays on it (EditMode 4) until it moves. */
+int _Recordset_Delete(recordset *r)
+{
+	char *sql;
+	row *w;
+	int hr;
+	if (!recordset_changeable(r))
+	{
+		return AD_E_FEATURENOTAVAILABLE;
+	}
+	if (r->deleted)
+	{
+		return DB_E_DELETEDROW;
+	}
+	_Recordset_CancelUpdate(r);
+	w = recordset_row(r);
+	if (w == NULL)
+	{
+		return AD_E_NOCURRENTRECORD;
+	}
+	sql = sqlite3_mprintf("DELETE FROM \"%w\" WHERE rowid = ?", r->table);
+	hr = recordset_run(r, sql, w->key);
+	sqlite3_free(sql);
+	if (hr < 0)
+	{
+		return hr;
+	}
+	row_free(r, w);
+	memmove(&r->rows[r->pos - 1], &r->rows[r->pos], (r->nrows - r->pos) * sizeof(row *));
+	r->nrows--;
+	r->deleted = 1;
+	r->edit = 4;
+	return S_OK;
+}
+
+int _Recordset_get_EditMode(recordset *r, int *out)
+{
+	*out = r->edit;
+	return S_OK;
+}
+
+/* Stores a value that Field.Value's setter wrote as a pending change, in the column's form. */
+int Field_put_ValueVar(field *f, VARIANT *var)
+{
+	recordset *r = f->r;
+	void *p = (void *)(uintptr_t)var->u.ptr;
+	sqlite3_stmt *st;
+	if (field_column(f) == NULL)
+	{
+		return AD_E_OBJECTCLOSED;
+	}
+	if (!recordset_changeable(r))
+	{
+		return AD_E_FEATURENOTAVAILABLE;
+	}
+	if (r->deleted)
+	{
+		return DB_E_DELETEDROW;
+	}
+	if (r->edit == 0)
+	{
+		if (recordset_row(r) == NULL)
+		{
+			return AD_E_NOCURRENTRECORD;
+		}
+		r->pending = calloc(r->ncols, sizeof(sqlite3_value *));
+		r->edit = 1;
+	}
+	/* A date is kept as SQLite's text, from the OLE date's days since Julian day 2415018.5. */
+	st = scratch(var->vt == VT_DATE ? "SELECT datetime(? + 2415018.5)" : "SELECT ?");
+	switch (var->vt)
+	{
+	case VT_I2:
+		sqlite3_bind_int(st, 1, var->u.i2);
+		break;
+	case VT_I4:
+		sqlite3_bind_int(st, 1, var->u.i4);
+		break;
+	case VT_UI2:
+		sqlite3_bind_int(st, 1, var->u.ui2);
+		break;
+	case VT_UI4:
+		sqlite3_bind_int64(st, 1, var->u.ui4);
+		break;
+	case VT_BOOL:
+		sqlite3_bind_int(st, 1, var->u.i2 != 0);
+		break;
+	case VT_R8:
+		sqlite3_bind_double(st, 1, var->u.r8);
+		break;
+	case VT_DATE:
+		sqlite3_bind_double(st, 1, var->u.r8 < 0 ? 2 * trunc(var->u.r8) - var->u.r8 : var->u.r8);
+		break;
+	case VT_BSTR:
+		sqlite3_bind_text16(st, 1, p, -1, SQLITE_TRANSIENT);
+		break;
+	case VT_ARRAY | VT_UI1:
+		sqlite3_bind_blob(st, 1, (void *)(uintptr_t)((SAFEARRAY *)p)->pvData, ((SAFEARRAY *)p)->cElements, SQLITE_TRANSIENT);
+		break;
+	}
+	sqlite3_value_free(r->pending[f->col]);
+	r->pending[f->col] = first_value(st);
+	return S_OK;
+}
+
+/* 1-based; -2 at BOF and -3 at EOF. On a deleted row, the place it had. */
+int _Recordset_get_AbsolutePosition(recordset *r, int *out)
+{
+	*out = r->deleted || recordset_row(r) != NULL ? r->pos : recordset_bof(r) ? -2 : -3;
+	return S_OK;
+}
+
+int _Recordset_put_AbsolutePosition(recordset *r, int pos)
+{
+	return pos < 1 || pos > r->nrows ? AD_E_INVALIDARGUMENT : recordset_goto(r, pos);
+}
+
+/* A bookmark is the row's key as text. */
+int _Recordset_get_Bookmark(recordset *r, void **out)
+{
+	char text[24];
+	if (recordset_row(r) == NULL)
+	{
+		return AD_E_NOCURRENTRECORD;
+	}
+	sqlite3_snprintf(sizeof(text), text, "%lld", recordset_row(r)->key);
+	return put_bstr(out, text);
+}
+
+int _Recordset_put_Bookmark(recordset *r, const char *bookmark)
+{
+	int i;
+	for (i = 0; bookmark != NULL && i < r->nrows; i++)
+	{
+		if (r->rows[i]->key == atoll(bookmark))
+		{
+			return recordset_goto(r, i + 1);
+		}
+	}
+	return AD_E_INVALIDARGUMENT;
+}
+
+int _Recordset_get_PageSize(recordset *r, int *out)
+{
+	*out = r->page_size;
+	return S_OK;
+}
+
+int _Recordset_put_PageSize(recordset *r, int size)
+{
+	if (size < 1)
+	{
+		return AD_E_INVALIDARGUMENT;
+	}
+	r->page_size = size;
+	return S_OK;
+}
+
+int _Recordset_get_PageCount(recordset *r, int *out)
+{
+	*out = (r->nrows + r->page_size - 1) / r->page_size;
+	return S_OK;
+}
+
+/* The page of the current row; -2 at BOF and -3 at EOF as AbsolutePosition. */
+int _Recordset_get_AbsolutePage(recordset *r, int *out)
+{
+	int pos;
+	_Recordset_get_AbsolutePosition(r, &pos);
+	*out = pos > 0 ? (pos - 1) / r->page_size + 1 : pos;
+	return S_OK;
+}
+
+/* Moves to the first row of a page. */
+int _Recordset_put_AbsolutePage(recordset *r, int page)
+{
+	int count;
+	_Recordset_get_PageCount(r, &count);
+	return page < 1 || page > count ? AD_E_INVALIDARGUMENT : recordset_goto(r, (page - 1) * r->page_size + 1);
+}
+
+/* CursorOptionEnum: Bookmark, MovePrevious and ApproxPosition always; AddNew, Delete and Update where the rows can be changed. */
+int _Recordset_Supports(recordset *r, int options, int16_t *out)
+{
+	int supported = 0x2000 | 0x200 | 0x4000 | (recordset_changeable(r) ? 0x1000400 | 0x1000800 | 0x1008000 : 0);
+	*out = (options & ~supported) == 0 ? -1 : 0;
+	return S_OK;
+}
+
+/* A second open recordset over the same rows, read again from the same source, at its first row. */
+int _Recordset_Clone(recordset *r, int lock, void **out)
+{
+	recordset *c;
+	int hr;
+	*out = NULL;
+	if (!r->state)
+	{
+		return AD_E_OBJECTCLOSED;
+	}
+	c = recordset_new();
+	c->page_size = r->page_size;
+	hr = _Recordset_Open(c, r->source, r->cs, 1, lock, r->options);
+	if (hr < 0)
+	{
+		ReleaseCOMPtr(c);
+		return hr;
+	}
+	*out = c;
+	return S_OK;
+}
+
+int _Recordset_get_LockType(recordset *r, int *out)
+{
+	*out = r->lock;
+	return S_OK;
+}
+
+int _Recordset_put_LockType(recordset *r, int lock)
+{
+	if (r->state)
+	{
+		return AD_E_OBJECTOPEN;
+	}
+	r->lock = lock;
 	return S_OK;
 }
