@@ -709,6 +709,13 @@ int _Connection_Execute(connection *c, const char *sql, void **out)
 	return rc == SQLITE_OK ? S_OK : DB_E_ERRORSINCOMMAND;
 }
 
+int _Recordset_put_Source(recordset *r, const char *source)
+{
+	free(r->source);
+	r->source = strdup(source != NULL ? source : "");
+	return S_OK;
+}
+
 /* The text after a leading SELECT keyword, or NULL when sql does not start with one. */
 static const char *after_select(const char *sql)
 {
@@ -749,8 +756,7 @@ int _Recordset_Open(recordset *r, const char *source, const char *cs, int cursor
 	}
 	if (source != NULL && source[0] != '\0')
 	{
-		free(r->source);
-		r->source = strdup(source);
+		_Recordset_put_Source(r, source);
 	}
 	if (r->source == NULL)
 	{
@@ -823,13 +829,6 @@ int _Recordset_get_State(recordset *r, int *out)
 int _Recordset_get_Source(recordset *r, void **out)
 {
 	return put_bstr(out, r->source);
-}
-
-int _Recordset_put_Source(recordset *r, const char *source)
-{
-	free(r->source);
-	r->source = strdup(source != NULL ? source : "");
-	return S_OK;
 }
 
 int _Recordset_get_ActiveConnection(recordset *r, void **out)
@@ -1068,6 +1067,17 @@ static int fixed_size(int type)
 	return 0;
 }
 
+/* Gives the field's type, or fails once its recordset is closed. */
+static int field_type_open(field *f, int *type)
+{
+	if (field_column(f) == NULL)
+	{
+		return AD_E_OBJECTCLOSED;
+	}
+	*type = field_type(f);
+	return S_OK;
+}
+
 int Field_get_Name(field *f, void **out)
 {
 	if (field_column(f) == NULL)
@@ -1079,23 +1089,18 @@ int Field_get_Name(field *f, void **out)
 
 int Field_get_Type(field *f, int *out)
 {
-	if (field_column(f) == NULL)
-	{
-		return AD_E_OBJECTCLOSED;
-	}
-	*out = field_type(f);
-	return S_OK;
+	return field_type_open(f, out);
 }
 
 /* Fixed types give their size, (N)VARCHAR(n) and VARBINARY(n) their n, long types 2^30 - 1. */
 int Field_get_DefinedSize(field *f, int *out)
 {
 	int type;
-	if (field_column(f) == NULL)
+	int hr = field_type_open(f, &type);
+	if (hr < 0)
 	{
-		return AD_E_OBJECTCLOSED;
+		return hr;
 	}
-	type = field_type(f);
 	*out = fixed_size(type);
 	if (type == 202 || type == 204)
 	{
@@ -1136,26 +1141,18 @@ int Field_get_ActualSize(field *f, int *out)
 
 int Field_get_Precision(field *f, int16_t *out)
 {
-	int type;
-	if (field_column(f) == NULL)
-	{
-		return AD_E_OBJECTCLOSED;
-	}
-	type = field_type(f);
+	int type = 0;
+	int hr = field_type_open(f, &type);
 	*out = type == 2 || type == 18 ? 5 : type == 3 || type == 19 ? 10 : type == 5 ? 15 : 255;
-	return S_OK;
+	return hr;
 }
 
 int Field_get_NumericScale(field *f, int16_t *out)
 {
-	int type;
-	if (field_column(f) == NULL)
-	{
-		return AD_E_OBJECTCLOSED;
-	}
-	type = field_type(f);
+	int type = 0;
+	int hr = field_type_open(f, &type);
 	*out = type == 2 || type == 3 || type == 18 || type == 19 ? 0 : 255;
-	return S_OK;
+	return hr;
 }
 
 /* FieldAttributeEnum: adFldUpdatable 0x4, adFldFixed 0x10, adFldIsNullable 0x20, adFldMayBeNull 0x40, adFldLong 0x80. */
@@ -1163,11 +1160,11 @@ int Field_get_Attributes(field *f, int *out)
 {
 	column *c = field_column(f);
 	int type;
-	if (c == NULL)
+	int hr = field_type_open(f, &type);
+	if (hr < 0)
 	{
-		return AD_E_OBJECTCLOSED;
+		return hr;
 	}
-	type = field_type(f);
 	*out = (fixed_size(type) ? 0x10 : 0) | (type == 203 || type == 205 ? 0x80 : 0) | (c->notnull ? 0 : 0x60)
 			| (f->r->lock == 3 && f->r->table != NULL && c->origin != NULL ? 0x4 : 0);
 	return S_OK;
