@@ -1356,12 +1356,16 @@ static int recordset_save(recordset *r)
 	if (hr == S_OK && sqlite3_prepare_v2(r->db, sql, -1, &st, NULL) == SQLITE_OK)
 	{
 		sqlite3_bind_int64(st, 1, r->edit == 2 ? sqlite3_last_insert_rowid(r->db) : recordset_row(r)->key);
-		if (sqlite3_step(st) == SQLITE_ROW && r->edit == 2)
+		if (sqlite3_step(st) != SQLITE_ROW)
+		{
+			/* The row is gone from the table: the cursor keeps what it had. */
+		}
+		else if (r->edit == 2)
 		{
 			recordset_append(r, row_read(r, st, 1));
 			r->pos = r->nrows;
 		}
-		else if (sqlite3_data_count(st) > 0)
+		else
 		{
 			row_free(r, r->rows[r->pos - 1]);
 			r->rows[r->pos - 1] = row_read(r, st, 1);
