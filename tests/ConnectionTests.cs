@@ -94,6 +94,9 @@ namespace InTheHand.Tests
 			Assert.Equal(1, error.NativeError);
 			Assert.False(string.IsNullOrEmpty(error.Source));
 			Assert.Equal(typeof(Error) + ": " + error.Number + " " + error.Description, error.ToString());
+			object[] copied = new object[2];
+			errors.CopyTo(copied, 1);
+			Assert.Equal(error.Description, ((Error)copied[1]).Description);
 			foreach (Error each in (IEnumerable)errors)
 			{
 				Assert.Equal(error.Description, each.Description);

@@ -43,6 +43,9 @@ namespace InTheHand.Tests
 			Assert.True(((IList)fields).Contains("bin"));
 			Assert.Equal(5, ((IList)fields).IndexOf("dt"));
 			Assert.Equal(-1, ((IList)fields).IndexOf("DT"));
+			Field[] copied = new Field[12];
+			((ICollection)fields).CopyTo(copied, 2);
+			Assert.Equal(new[] { "i", "bin" }, new[] { copied[2].Name, copied[11].Name });
 			recordset.MoveNext();
 			foreach (Field field in (IEnumerable)fields)
 			{

@@ -221,9 +221,9 @@ namespace InTheHand.AdoceNet
 
 		public void CopyTo(Array array, int index)
 		{
-			for (int i = index; i < this.Count; i++)
+			for (int i = 0; i < this.Count; i++)
 			{
-				array.SetValue(this[i],i);
+				array.SetValue(this[i],index + i);
 			}
 		}
 
@@ -996,9 +996,9 @@ namespace InTheHand.AdoceNet
 
 		void ICollection.CopyTo(Array array, int index)
 		{
-			for (int i = index; i < this.Count; i++)
+			for (int i = 0; i < this.Count; i++)
 			{
-				array.SetValue(this[i],i);
+				array.SetValue(this[i],index + i);
 			}
 		}
 
