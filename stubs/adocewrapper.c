@@ -1245,10 +1245,14 @@ int Field_get_ValueVar(field *f, VARIANT **pvar)
 	return S_OK;
 }
 
-/* coredll's database volumes: the handle of the open SQLite file goes into the 8-byte guid. */
+/*
+ * coredll's database volumes: the handle of the open SQLite file goes into the 16-byte guid. The
+ * library mounts with OPEN_EXISTING (3): only a file that is there, and an empty path names none.
+ */
 int CeMountDBVol(sqlite3 **guid, const char *path, int flags)
 {
-	if (sqlite3_open_v2(path, guid, SQLITE_OPEN_READWRITE | SQLITE_OPEN_CREATE, NULL) != SQLITE_OK)
+	*guid = NULL;
+	if (path[0] == '\0' || sqlite3_open_v2(path, guid, SQLITE_OPEN_READWRITE, NULL) != SQLITE_OK)
 	{
 		sqlite3_close_v2(*guid);
 		*guid = NULL;
@@ -1504,7 +1508,8 @@ int Field_put_ValueVar(field *f, VARIANT *var)
 		sqlite3_bind_double(st, 1, var->u.r8 < 0 ? 2 * trunc(var->u.r8) - var->u.r8 : var->u.r8);
 		break;
 	case VT_BSTR:
-		sqlite3_bind_text16(st, 1, p, -1, SQLITE_TRANSIENT);
+		/* A BSTR's byte count stands in the 4 bytes before its text. */
+		sqlite3_bind_text16(st, 1, p, ((uint32_t *)p)[-1], SQLITE_TRANSIENT);
 		break;
 	case VT_ARRAY | VT_UI1:
 		sqlite3_bind_blob(st, 1, (void *)(uintptr_t)((SAFEARRAY *)p)->pvData, ((SAFEARRAY *)p)->cElements, SQLITE_TRANSIENT);

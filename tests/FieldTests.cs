@@ -23,7 +23,7 @@ namespace InTheHand.Tests
 			FieldCollection fields = recordset.Fields;
 			Assert.Equal(10, fields.Count);
 			object[] values = { -7, (short)300, (ushort)65000, 4000000000u, 1.5, new DateTime(2024, 2, 29, 13, 45, 10), true, "short", "long text", new byte[] { 0, 255, 16 } };
-			DbType[] types = { DbType.Int32, DbType.Int16, DbType.UInt16, DbType.UInt32, DbType.Double, DbType.DateTime, DbType.Boolean, DbType.StringFixedLength, DbType.String, DbType.Object };
+			DbType[] types = { DbType.Int32, DbType.Int16, DbType.UInt16, DbType.UInt32, DbType.Double, DbType.DateTime, DbType.Boolean, DbType.String, DbType.String, DbType.Object };
 			int i = 0;
 			foreach (Field field in (IEnumerable)fields)
 			{

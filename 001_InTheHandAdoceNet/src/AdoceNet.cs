@@ -497,7 +497,7 @@ namespace InTheHand.AdoceNet
 				Int32 type = 0;
 				AdoceNet.CheckHRESULT(Field_get_Type(m_pField,ref type));
 				// Only the listed ADO types get a specific DbType, and everything else becomes
-				// DbType.Object. adVarWChar maps to StringFixedLength and adLongVarWChar maps to
+				// DbType.Object. adVarWChar and adLongVarWChar, both of variable length, map to
 				// String.
 				switch (type)
 				{
@@ -524,7 +524,6 @@ namespace InTheHand.AdoceNet
 					case (int)AdoceNetAdoTypes.adUnsignedSmallInt:
 						return DbType.UInt16;
 					case (int)AdoceNetAdoTypes.adVarWChar:
-						return DbType.StringFixedLength;
 					case (int)AdoceNetAdoTypes.adLongVarWChar:
 						return DbType.String;
 					default:
@@ -685,98 +684,123 @@ namespace InTheHand.AdoceNet
 				IntPtr var = LocalAlloc(0,16);
 				VariantInit(var);
 				IntPtr pVar = (IntPtr)((int)var + 8);
-				// value.GetType() throws on null, so a null has to be written as DBNull.Value. A
-				// type missing from the table maps to -1 and falls through to the string branch.
-				object mapped = SharedTable.Entries[value.GetType().ToString()];
-				switch(mapped == null ? -1 : (int)mapped) 
+				// The finally block clears and frees the buffer whether or not a branch throws.
+				try
 				{
-					case 0:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_NULL);
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						break;	
-					case 1:
-						Marshal.WriteInt16(var,(short)(AdoceNetOleTypes.VT_ARRAY | AdoceNetOleTypes.VT_UI1));
-						// The descriptor is filled from the managed array by SafeArray
-						// marshalling. It is freed right after the put.
-						IntPtr psaOut = LocalAlloc(0,24); // SAFEARRAY is a 24 byte struct
-						SafeArray sa = new SafeArray();
-						sa.Data = (byte[])value;
-						Marshal.StructureToPtr(sa,psaOut,false);
-						Marshal.WriteInt32(pVar,(int)psaOut);
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						LocalFree(psaOut);
-						break;
-					// A Byte widens into a 16-bit VT_I2, so 200 is stored as 200.
-					case 2:					
-					case 3:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_I2);
-						Marshal.WriteInt16(pVar,Convert.ToInt16(value));
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						break;
-					case 4:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_I4);
-						Marshal.WriteInt32(pVar,(Int32)value);
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						break;
-					// A Single widens to VT_R8, so 1.5f is stored as 1.5.
-					case 6:
-					case 5:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_R8);
-						Marshal.StructureToPtr(Convert.ToDouble(value),pVar,false);
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						break;
-					case 7:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_DATE);
-						double automationTime = AdoceNet.DateTimeToDouble((DateTime)value);
-						Marshal.StructureToPtr(automationTime,pVar,false);
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						break;
-					case 8:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_BOOL);
-						if ((bool)value) 
-						{
-							Marshal.WriteInt16(pVar,(Int16)1);
-						}
-						else
-						{
-							Marshal.WriteInt16(pVar,(Int16)0);
-						}
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						break;
-					case 9:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_UI2);
-						Marshal.StructureToPtr((UInt16)value,pVar,false);
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						break;
-					case 10:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_UI4);
-						Marshal.StructureToPtr((UInt32)value,pVar,false);
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						break;
-					// Every unmapped type lands here and is cast to string. Any non-string value
-					// throws InvalidCastException before anything reaches the field.
-					default:
-						Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_BSTR);
-						// The buffer holds two bytes per UTF-16 unit plus a two-byte terminator.
-						// For "ab" that is 4 bytes of text in a 6-byte buffer, with zeros written
-						// at offsets 4 and 5.
-						UInt32 byteLengthBstr = (UInt32)(2*((string)value).Length);
-						IntPtr pszUnicodeBstr = LocalAlloc(0,byteLengthBstr+2);
-						for (Int32 index=0; index<byteLengthBstr/2;index++) 
-						{
-							Marshal.WriteInt16(pszUnicodeBstr,index*2,(short)((string)value)[index]);
-						}
-						Marshal.WriteByte(pszUnicodeBstr,(int)byteLengthBstr,(byte)0); //L'\0';
-						Marshal.WriteByte(pszUnicodeBstr,(int)byteLengthBstr+1,(byte)0); //L'\0';
-						Marshal.WriteInt32(pVar,(int)pszUnicodeBstr);
-						AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
-						// LocalFree returns zero on success, so this write also empties the
-						// pointer slot before VariantClear runs.
-						Marshal.WriteInt32(pVar,(int)LocalFree(pszUnicodeBstr));
-						break;
+					// value.GetType() throws on null, so a null has to be written as DBNull.Value. A
+					// type missing from the table maps to -1 and falls through to the string branch.
+					object mapped = SharedTable.Entries[value.GetType().ToString()];
+					switch(mapped == null ? -1 : (int)mapped) 
+					{
+						case 0:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_NULL);
+							AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							break;	
+						case 1:
+							Marshal.WriteInt16(var,(short)(AdoceNetOleTypes.VT_ARRAY | AdoceNetOleTypes.VT_UI1));
+							// The descriptor is filled from the managed array by SafeArray
+							// marshalling. It and its data are freed right after the put.
+							IntPtr psaOut = LocalAlloc(0,24); // SAFEARRAY is a 24 byte struct
+							SafeArray sa = new SafeArray();
+							sa.Data = (byte[])value;
+							Marshal.StructureToPtr(sa,psaOut,false);
+							Marshal.WriteInt32(pVar,(int)psaOut);
+							try
+							{
+								AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							}
+							finally
+							{
+								// The data pointer lies at offset 12 of the descriptor. LocalFree
+								// returns zero on success, so the last write also empties the
+								// pointer slot before VariantClear runs.
+								LocalFree((IntPtr)Marshal.ReadInt32(psaOut,12));
+								Marshal.WriteInt32(pVar,(int)LocalFree(psaOut));
+							}
+							break;
+						// A Byte widens into a 16-bit VT_I2, so 200 is stored as 200.
+						case 2:					
+						case 3:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_I2);
+							Marshal.WriteInt16(pVar,Convert.ToInt16(value));
+							AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							break;
+						case 4:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_I4);
+							Marshal.WriteInt32(pVar,(Int32)value);
+							AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							break;
+						// A Single widens to VT_R8, so 1.5f is stored as 1.5.
+						case 6:
+						case 5:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_R8);
+							Marshal.StructureToPtr(Convert.ToDouble(value),pVar,false);
+							AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							break;
+						case 7:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_DATE);
+							double automationTime = AdoceNet.DateTimeToDouble((DateTime)value);
+							Marshal.StructureToPtr(automationTime,pVar,false);
+							AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							break;
+						case 8:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_BOOL);
+							if ((bool)value) 
+							{
+								Marshal.WriteInt16(pVar,(Int16)(-1));
+							}
+							else
+							{
+								Marshal.WriteInt16(pVar,(Int16)0);
+							}
+							AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							break;
+						case 9:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_UI2);
+							Marshal.StructureToPtr((UInt16)value,pVar,false);
+							AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							break;
+						case 10:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_UI4);
+							Marshal.StructureToPtr((UInt32)value,pVar,false);
+							AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							break;
+						// Every unmapped type lands here and is cast to string. Any non-string value
+						// throws InvalidCastException before anything reaches the field.
+						default:
+							Marshal.WriteInt16(var,(short)AdoceNetOleTypes.VT_BSTR);
+							// The buffer is a BSTR: a 4-byte byte count, two bytes per UTF-16 unit, then
+							// a two-byte terminator. For "ab" that is the count 4 and 4 bytes of text
+							// in a 10-byte buffer, with zeros written at offsets 8 and 9. The variant
+							// points at the text, past the count.
+							UInt32 byteLengthBstr = (UInt32)(2*((string)value).Length);
+							IntPtr pszUnicodeBstr = LocalAlloc(0,byteLengthBstr+6);
+							Marshal.WriteInt32(pszUnicodeBstr,(int)byteLengthBstr);
+							for (Int32 index=0; index<byteLengthBstr/2;index++) 
+							{
+								Marshal.WriteInt16(pszUnicodeBstr,4+index*2,(short)((string)value)[index]);
+							}
+							Marshal.WriteByte(pszUnicodeBstr,(int)byteLengthBstr+4,(byte)0); //L'\0';
+							Marshal.WriteByte(pszUnicodeBstr,(int)byteLengthBstr+5,(byte)0); //L'\0';
+							Marshal.WriteInt32(pVar,(int)pszUnicodeBstr+4);
+							try
+							{
+								AdoceNet.CheckHRESULT(Field_put_ValueVar(this.m_pField,var));
+							}
+							finally
+							{
+								// LocalFree returns zero on success, so this write also empties the
+								// pointer slot before VariantClear runs.
+								Marshal.WriteInt32(pVar,(int)LocalFree(pszUnicodeBstr));
+							}
+							break;
+					}
 				}
-				VariantClear(var);
-				LocalFree(var);
+				finally
+				{
+					VariantClear(var);
+					LocalFree(var);
+				}
 			}
 		}
 
@@ -1006,7 +1030,7 @@ namespace InTheHand.AdoceNet
 		{
 			get 
 			{
-				return null;
+				return this;
 			}
 		}
 

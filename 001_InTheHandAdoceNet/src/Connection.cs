@@ -126,6 +126,12 @@ namespace InTheHand.AdoceNet
 				// Takes everything after the first "Source=" (7 characters) to the end, so "Data
 				// Source=\My.cdb" gives "\My.cdb".
 				int startindex = (path.IndexOf("Source=", 0) + 7);
+				// Without a "Source=" key the connection names no volume file, and the path is
+				// empty.
+				if (startindex < 7)
+				{
+					return "";
+				}
 				string localpath = path.Substring(startindex,
 						path.Length - startindex);
 				return localpath;
@@ -277,11 +283,16 @@ namespace InTheHand.AdoceNet
 
 		public static void Flush(string path)
 		{
-			byte[] pGUID = new byte[8];
+			// A CEGUID is 16 bytes.
+			byte[] pGUID = new byte[16];
 
 			// The mount fills pGUID with the volume's id, which the flush and unmount then use, so
-			// the three calls must stay in this order.
-			Connection.CeMountDBVol(pGUID, path, 3);
+			// the three calls must stay in this order. A volume that cannot be mounted is reported,
+			// and nothing is flushed.
+			if (Connection.CeMountDBVol(pGUID, path, 3) == 0)
+			{
+				throw new ExternalException("Unable to mount the database volume " + path);
+			}
 			Connection.CeFlushDBVol(pGUID);
 			Connection.CeUnmountDBVol(pGUID);
 		}

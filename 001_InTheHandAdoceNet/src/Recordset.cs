@@ -743,7 +743,7 @@ namespace InTheHand.AdoceNet
 				} 
 				catch (Exception)
 				{
-					AdoceNet.ReleaseCOMPtr(pVal);
+					AdoceNet.SysFreeString(pVal);
 					throw;
 				}
 				AdoceNet.SysFreeString(pVal);
@@ -1135,7 +1135,7 @@ namespace InTheHand.AdoceNet
 
 			public override System.Type ComponentType
 			{
-				get{ return this.GetType(); }
+				get{ return typeof(FieldCollection); }
 			}
 
 			public override System.Type PropertyType
