@@ -15,7 +15,11 @@ namespace InTheHand.Setup{
 			// only once arguments exist, before any command runs.
 			thisfolder = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)+@"\";
 			// An unknown first argument does nothing. Every command except /UnmanagedInstall reads
-			// its value from the second argument.
+			// its value from the second argument, and without one the help is printed.
+			if (args.Length == 1 && (args[0] == @"/AssemblyInstall" || args[0] == @"/AssemblyUninstall" || args[0] == @"/DeviceInstall")){
+				DisplayHelp();
+				return;
+			}
 			switch (args[0]){
 				case @"/AssemblyInstall":
 					AssemblyInstall(args[1]);
@@ -33,7 +37,12 @@ namespace InTheHand.Setup{
 		}
 
 		static private void UnmanagedInstall(){
-			string devpath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\7.1\InstalledProducts\Smart Device Extensions").GetValue("VS7InstallDir").ToString();
+			RegistryKey devkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\7.1\InstalledProducts\Smart Device Extensions");
+			if (devkey == null){
+				Console.WriteLine("Visual Studio 2003 Not Found");
+				return;
+			}
+			string devpath = devkey.GetValue("VS7InstallDir").ToString();
 			string libPath = devpath+@"CompactFrameworkSDK\v1.0.5000\Windows CE";
 			string[] Platforms = {"armv4", "arm", "mips", "sh3", "x86", "wce420x86"};
 			foreach( string Platform in Platforms ){
@@ -43,11 +52,16 @@ namespace InTheHand.Setup{
 				foreach (string file in files){
 					try{
 						FileInfo fi = new FileInfo( file );
-						// Without overwrite, a file already in the SDK makes Copy throw. The empty
-						// catch leaves that file as it is and goes on with the rest.
+						// Without overwrite, a file already in the SDK makes Copy throw. The catch
+						// leaves that file as it is and goes on with the rest.
 						File.Copy(file, libPath+@"\wce300\"+Platform+@"\"+fi.Name);
 					}
-					catch{}
+					catch{
+						// Any other failure, such as a missing platform folder, is reported.
+						if (!File.Exists(libPath+@"\wce300\"+Platform+@"\"+Path.GetFileName(file))){
+							Console.WriteLine("File Copy Error - Unable to install "+Path.GetFileName(file)+" to "+Platform+" folder");
+						}
+					}
 				}
 			}
 		}
@@ -71,7 +85,12 @@ namespace InTheHand.Setup{
 			}
 		}
 		static private void AssemblyUninstall(string assemblyName){
-			string devpath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\7.1\InstalledProducts\Smart Device Extensions").GetValue("VS7InstallDir").ToString();
+			RegistryKey devkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\7.1\InstalledProducts\Smart Device Extensions");
+			if (devkey == null){
+				Console.WriteLine("Visual Studio 2003 Not Found");
+				return;
+			}
+			string devpath = devkey.GetValue("VS7InstallDir").ToString();
 			string libsubpath = @"CompactFrameworkSDK\v1.0.5000\Windows CE\";
 			string destpath = devpath + libsubpath + assemblyName;
 			try{
@@ -83,7 +102,12 @@ namespace InTheHand.Setup{
 			catch{}
 		}
 		static private void DeviceInstall(string IniFile){
-			string path = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows CE Services").GetValue("InstalledDir").ToString();
+			RegistryKey cekey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows CE Services");
+			if (cekey == null){
+				Console.WriteLine("ActiveSync Not Found");
+				return;
+			}
+			string path = cekey.GetValue("InstalledDir").ToString();
 			string subpath = @"\CEAppMgr.exe";
 			try{
 				// The ini path is passed unchanged, so a path with spaces must already be quoted.
